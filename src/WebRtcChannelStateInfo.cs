@@ -1,0 +1,3 @@
+namespace PomocZdalna.Nauczyciel;
+
+public sealed record WebRtcChannelStateInfo(string Channel, string State);

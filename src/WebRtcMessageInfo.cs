@@ -1,0 +1,3 @@
+namespace PomocZdalna.Nauczyciel;
+
+public sealed record WebRtcMessageInfo(string Channel, string Message);

@@ -1,0 +1,3 @@
+namespace PomocZdalna.Nauczyciel;
+
+public sealed record WebRtcStateInfo(string ConnectionState, string IceConnectionState, string SignalingState);
