@@ -146,7 +146,7 @@ namespace PomocZdalna.Nauczyciel
             if (_busy) return;
             await WithBusyAsync(async () =>
             {
-                using var response = await TeacherAuthPreviewClient.SendAdminAsync(action, login: login, deviceId: deviceId, limit: limit, blockKind: blockKind, address: address);
+                using var response = await TeacherAuthPreviewClient.SendAdminAsync(action, accountLogin: login, deviceId: deviceId, deviceLimit: limit, blockKind: blockKind, address: address);
                 var message = Read(RequireSuccess(response), "message");
                 // Refresh first because it overwrites the status line with its summary. Setting
                 // the server message afterwards keeps that message visible.

@@ -48,12 +48,12 @@ internal static class LessonClient
         var connection = new Connection();
         try
         {
-            await connection.Tcp.ConnectAsync("203.0.113.10", 8888, ct).ConfigureAwait(false);
+            await connection.Tcp.ConnectAsync(SignalClient.ServerHost, SignalClient.ServerPort, ct).ConfigureAwait(false);
             connection.Tcp.NoDelay = true;
             connection.Stream = new SslStream(connection.Tcp.GetStream(), false, SignalClient.ValidateServerCertificate);
             await connection.Stream.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
             {
-                TargetHost = "203.0.113.10",
+                TargetHost = SignalClient.ServerHost,
                 EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                 EncryptionPolicy = EncryptionPolicy.RequireEncryption,
                 AllowRenegotiation = false,

@@ -217,14 +217,14 @@ internal static class TeacherAuthPreviewClient
 		timeout.CancelAfter(TimeSpan.FromSeconds(18));
 		var token = timeout.Token;
 		using var client = new System.Net.Sockets.TcpClient { NoDelay = true };
-		await client.ConnectAsync("203.0.113.10", 8888, token);
+		await client.ConnectAsync(SignalClient.ServerHost, SignalClient.ServerPort, token);
 		using var tls = new System.Net.Security.SslStream(
 			client.GetStream(),
 			false,
 			SignalClient.ValidateServerCertificate);
 		await tls.AuthenticateAsClientAsync(new System.Net.Security.SslClientAuthenticationOptions
 		{
-			TargetHost = "203.0.113.10",
+			TargetHost = SignalClient.ServerHost,
 			EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13,
 			CertificateRevocationCheckMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck,
 		}, token);

@@ -1,4 +1,4 @@
-namespace PomocZdalna.Protokol
+namespace PomocZdalna.Protocol
 {
     public enum VideoRole : byte { 
         Student         = 1,
