@@ -11,10 +11,16 @@ public class LessonClientTests(StandInServer server) : IClassFixture<StandInServ
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private async Task<(StandInServer.Student Student, SignalClient Client)> JoinAsync(string name)
+    private sealed record Joined(StandInServer.Student Student, SignalClient Client) : IAsyncDisposable
+    {
+        public LessonAccess Access => Client.GetLessonAccess()!;
+        public async ValueTask DisposeAsync() { await Client.DisposeAsync(); Student.Dispose(); }
+    }
+
+    private async Task<Joined> JoinAsync(string name)
     {
         var student = await server.StudentAsync();
-        return (student, await SignalClient.ConnectAsync(student.Code, name));
+        return new Joined(student, await SignalClient.ConnectAsync(student.Code, name));
     }
 
     private string File(string name, int size)
@@ -27,10 +33,8 @@ public class LessonClientTests(StandInServer server) : IClassFixture<StandInServ
     [Fact]
     public async Task AMessageAndAFileReachOneStudentAndTheSameRevisionIsUnchanged()
     {
-        var (student, client) = await JoinAsync("Ala");
-        using var _ = student;
-        await using var __ = client;
-        var access = client.GetLessonAccess()!;
+        await using var joined = await JoinAsync("Ala");
+        var access = joined.Access;
         var path = File("zadanie.pdf", 100_000);
 
         await LessonClient.MessageAsync(access, "Otwórzcie zeszyty", default);
@@ -48,11 +52,9 @@ public class LessonClientTests(StandInServer server) : IClassFixture<StandInServ
     [Fact]
     public async Task OneUploadReachesTwoStudents()
     {
-        var (student1, client1) = await JoinAsync("Bartek");
-        var (student2, client2) = await JoinAsync("Celina");
-        using var _ = student1; using var __ = student2;
-        await using var ___ = client1; await using var ____ = client2;
-        var recipients = new[] { client1.GetLessonAccess()!, client2.GetLessonAccess()! };
+        await using var bartek = await JoinAsync("Bartek");
+        await using var celina = await JoinAsync("Celina");
+        var recipients = new[] { bartek.Access, celina.Access };
 
         var delivered = await LessonClient.UploadAsync(recipients, File("karta.txt", 70_000), _progress, default);
 
@@ -63,10 +65,8 @@ public class LessonClientTests(StandInServer server) : IClassFixture<StandInServ
     [Fact]
     public async Task ADownloadWritesTheFileAndConfirmsIt()
     {
-        var (student, client) = await JoinAsync("Darek");
-        using var _ = student;
-        await using var __ = client;
-        var access = client.GetLessonAccess()!;
+        await using var joined = await JoinAsync("Darek");
+        var access = joined.Access;
         var source = File("obraz.png", 80_000);
         await LessonClient.UploadAsync([access], source, _progress, default);
         var file = Assert.Single((await LessonClient.ListAsync(access, -1, default))!.Files);
@@ -85,10 +85,8 @@ public class LessonClientTests(StandInServer server) : IClassFixture<StandInServ
     [Fact]
     public async Task ADownloadWhoseEntryChangedIsRefused()
     {
-        var (student, client) = await JoinAsync("Ewa");
-        using var _ = student;
-        await using var __ = client;
-        var access = client.GetLessonAccess()!;
+        await using var joined = await JoinAsync("Ewa");
+        var access = joined.Access;
         await LessonClient.UploadAsync([access], File("plan.csv", 5_000), _progress, default);
         var file = Assert.Single((await LessonClient.ListAsync(access, -1, default))!.Files);
         var destination = Path.Combine(_folder, "plan.csv.kopia");
@@ -102,10 +100,8 @@ public class LessonClientTests(StandInServer server) : IClassFixture<StandInServ
     [Fact]
     public async Task UploadsOutsideTheLimitsAreRefusedBeforeSending()
     {
-        var (student, client) = await JoinAsync("Franek");
-        using var _ = student;
-        await using var __ = client;
-        var access = client.GetLessonAccess()!;
+        await using var joined = await JoinAsync("Franek");
+        var access = joined.Access;
 
         await Assert.ThrowsAsync<IOException>(() => LessonClient.UploadAsync([access], File("duzy.zip", LessonClient.MaxFile + 1), _progress, default));
         await Assert.ThrowsAsync<IOException>(() => LessonClient.UploadAsync(Enumerable.Repeat(access, 31).ToArray(), File("lista.txt", 10), _progress, default));

@@ -1,4 +1,5 @@
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text.Json;
 using Xunit;
 
@@ -18,6 +19,12 @@ public class SignalClientTests(StandInServer server) : IClassFixture<StandInServ
         var access = client.GetLessonAccess();
         Assert.NotNull(access);
         Assert.Equal((student.Code, client.SessionId), (access.Code, access.SessionId));
+        // Without a remembered teacher session there is no lesson access (the app has no sign-out to do this).
+        var session = typeof(TeacherAuthPreviewClient).GetField("_activeSessionToken", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var token = session.GetValue(null);
+        session.SetValue(null, null);
+        try { Assert.Null(client.GetLessonAccess()); }
+        finally { session.SetValue(null, token); }
 
         await client.SendSignalAsync(new { description = new { type = "offer", sdp = "v=0" } });
         var offer = await student.ReceiveAsync("signal");
@@ -47,21 +54,17 @@ public class SignalClientTests(StandInServer server) : IClassFixture<StandInServ
     }
 
     [Fact]
-    public async Task AnUnknownCodeThrowsTheServersError()
+    public async Task RefusedJoinsThrowTheServersErrorWithItsRetryDelay()
     {
-        var error = await Assert.ThrowsAsync<SignalClientException>(() => SignalClient.ConnectAsync("ZZZ999", "Celina"));
-        Assert.Equal("unknown-code", error.ErrorCode);
-        Assert.False(string.IsNullOrWhiteSpace(error.Message));
-    }
+        var unknown = await Assert.ThrowsAsync<SignalClientException>(() => SignalClient.ConnectAsync("ZZZ999", "Celina"));
+        Assert.Equal(("unknown-code", null), (unknown.ErrorCode, unknown.RetryAfterSeconds));
+        Assert.False(string.IsNullOrWhiteSpace(unknown.Message));
 
-    [Fact]
-    public async Task ABusyCodeThrowsWithItsRetryDelay()
-    {
         using var student = await server.StudentAsync();
         await using var first = await SignalClient.ConnectAsync(student.Code, "Darek");
-        var error = await Assert.ThrowsAsync<SignalClientException>(() => SignalClient.ConnectAsync(student.Code, "Darek"));
-        Assert.Equal("busy", error.ErrorCode);
-        Assert.NotNull(error.RetryAfterSeconds);
+        var busy = await Assert.ThrowsAsync<SignalClientException>(() => SignalClient.ConnectAsync(student.Code, "Darek"));
+        Assert.Equal("busy", busy.ErrorCode);
+        Assert.NotNull(busy.RetryAfterSeconds);
     }
 
     [Fact]
