@@ -202,8 +202,7 @@ internal sealed class SignalClient : IAsyncDisposable
         Read(root, "message") ?? "Serwer odrzucił połączenie.",
         (int?)ReadLong(root, "retryAfterSeconds"));
 
-    private static string? Read(JsonElement root, string property)
-        => root.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+    private static string? Read(JsonElement root, string property) => TeacherAuthPreviewClient.Read(root, property);
 
     private static long? ReadLong(JsonElement root, string property)
         => root.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;

@@ -246,7 +246,7 @@ internal static class TeacherAuthPreviewClient
 	/// <summary>
 	/// Null when the property is absent or not a string.
 	/// </summary>
-	private static string? Read(System.Text.Json.JsonElement root, string property)
+	internal static string? Read(System.Text.Json.JsonElement root, string property)
 		=> root.TryGetProperty(property, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String
 			? value.GetString()
 			: null;
