@@ -17,7 +17,7 @@ public sealed partial class SerwerZastepczy
     private static bool ValidName(string name) => name.Length is >= 2 and <= 64 && name.All(c => char.IsLetter(c) || c is ' ' or '-' or '\'');
     private static bool ValidTeam(string? team) => team is { Length: >= 2 and <= 6 } && team.All(c => char.IsAsciiLetterUpper(c) || char.IsAsciiDigit(c));
     private static string? Upper(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim().ToUpperInvariant();
-    private static int? Number(JsonElement root, string name) => root.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : null;
+    private static int? Number(JsonElement root, string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : null;
 
     private object Auth(JsonElement r, string key, string deviceName, string address)
     {
@@ -271,7 +271,8 @@ public sealed partial class SerwerZastepczy
         if (team is not null && !ValidTeam(team)) return No("Przedrostek zespołu: 2–6 wielkich liter lub cyfr.");
         if (role == "manager" && team is not null && _accounts.Exists(a => a.IsManager && a.OrganizationId == organization.Id && a.TeamPrefix == team))
             return No("Ten przedrostek zespołu jest już używany.");
-        bool unlimited = r.TryGetProperty("unlimited", out var u) && u.ValueKind == JsonValueKind.True;
+        // The panel sends a manager code without a validity: such a code has no expiry.
+        bool unlimited = r.TryGetProperty("unlimited", out var u) && u.ValueKind == JsonValueKind.True || role == "manager" && Number(r, "validDays") is null;
         if (!unlimited && Number(r, "validDays") is not (>= 1 and <= 365)) return No("Ważność kodu: od 1 do 365 dni albo bez terminu.");
         var invitation = new Invitation
         {
