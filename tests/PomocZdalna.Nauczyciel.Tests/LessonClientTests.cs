@@ -100,11 +100,13 @@ public class LessonClientTests(StandInServer server) : IClassFixture<StandInServ
     [Fact]
     public async Task UploadsOutsideTheLimitsAreRefusedBeforeSending()
     {
-        await using var joined = await JoinAsync("Franek");
-        var access = joined.Access;
+        // The stand-in would refuse this token with its own message, so only the client's checks give these.
+        var access = new LessonAccess("ABC123", "brak", "zly");
 
-        await Assert.ThrowsAsync<IOException>(() => LessonClient.UploadAsync([access], File("duzy.zip", LessonClient.MaxFile + 1), _progress, default));
-        await Assert.ThrowsAsync<IOException>(() => LessonClient.UploadAsync(Enumerable.Repeat(access, 31).ToArray(), File("lista.txt", 10), _progress, default));
-        Assert.Empty((await LessonClient.ListAsync(access, -1, default))!.Files);
+        foreach (var size in new[] { 0, LessonClient.MaxFile + 1 })
+            Assert.Equal("Plik musi mieć od 1 bajta do 10 MB.",
+                (await Assert.ThrowsAsync<IOException>(() => LessonClient.UploadAsync([access], File($"plik{size}.zip", size), _progress, default))).Message);
+        Assert.Equal("Wybierz od 1 do 30 odbiorców.",
+            (await Assert.ThrowsAsync<IOException>(() => LessonClient.UploadAsync(Enumerable.Repeat(access, 31).ToArray(), File("lista.txt", 10), _progress, default))).Message);
     }
 }

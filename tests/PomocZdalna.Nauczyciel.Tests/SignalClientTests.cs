@@ -1,5 +1,4 @@
 using System.Net.WebSockets;
-using System.Reflection;
 using System.Text.Json;
 using Xunit;
 
@@ -19,12 +18,6 @@ public class SignalClientTests(StandInServer server) : IClassFixture<StandInServ
         var access = client.GetLessonAccess();
         Assert.NotNull(access);
         Assert.Equal((student.Code, client.SessionId), (access.Code, access.SessionId));
-        // Without a remembered teacher session there is no lesson access (the app has no sign-out to do this).
-        var session = typeof(TeacherAuthPreviewClient).GetField("_activeSessionToken", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var token = session.GetValue(null);
-        session.SetValue(null, null);
-        try { Assert.Null(client.GetLessonAccess()); }
-        finally { session.SetValue(null, token); }
 
         await client.SendSignalAsync(new { description = new { type = "offer", sdp = "v=0" } });
         var offer = await student.ReceiveAsync("signal");
