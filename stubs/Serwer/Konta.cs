@@ -271,14 +271,15 @@ public sealed partial class SerwerZastepczy
         if (team is not null && !ValidTeam(team)) return No("Przedrostek zespołu: 2–6 wielkich liter lub cyfr.");
         if (role == "manager" && team is not null && _accounts.Exists(a => a.IsManager && a.OrganizationId == organization.Id && a.TeamPrefix == team))
             return No("Ten przedrostek zespołu jest już używany.");
+        var days = Number(r, "validDays");
         // The panel sends a manager code without a validity: such a code has no expiry.
-        bool unlimited = r.TryGetProperty("unlimited", out var u) && u.ValueKind == JsonValueKind.True || role == "manager" && Number(r, "validDays") is null;
-        if (!unlimited && Number(r, "validDays") is not (>= 1 and <= 365)) return No("Ważność kodu: od 1 do 365 dni albo bez terminu.");
+        bool unlimited = r.TryGetProperty("unlimited", out var u) && u.ValueKind == JsonValueKind.True || role == "manager" && days is null;
+        if (!unlimited && days is not (>= 1 and <= 365)) return No("Ważność kodu: od 1 do 365 dni albo bez terminu.");
         var invitation = new Invitation
         {
             Code = $"{organization.Prefix}{(team is null ? "" : "-" + team)}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(16))}",
             OrganizationId = organization.Id, Role = role, CreatedBy = me.Id, ManagerId = manager?.Id, TeamPrefix = team,
-            Expires = unlimited ? null : DateTime.UtcNow.AddDays(Number(r, "validDays")!.Value),
+            Expires = unlimited ? null : DateTime.UtcNow.AddDays(days!.Value),
         };
         _invitations.Add(invitation);
         Log(role == "manager" ? "manager-invite-created" : manager is null ? "invite-created" : "invite-created-for-team", me, invitation.Code, manager, organization.Id);
