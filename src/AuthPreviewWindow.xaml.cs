@@ -258,10 +258,12 @@ public partial class AuthPreviewWindow : Window
         // Guards are repeated because the button state may lag behind the latest check.
         if (_busy || !_loginAvailable || !ActivateButton.IsEnabled) return;
 
-        string code = ActivationCodeTextBox.Text.Trim();
+        // Code and login are normalized as in the availability check, so the checked login is the
+        // one that is activated.
+        string code = ActivationCodeTextBox.Text.Trim().ToUpperInvariant();
         string firstName = FirstNameTextBox.Text.Trim();
         string lastName = LastNameTextBox.Text.Trim();
-        string login = ActivateLoginTextBox.Text.Trim();
+        string login = ActivateLoginTextBox.Text.Trim().ToLowerInvariant();
         string password = ActivatePasswordBox.Password;
         string repeat = RepeatPasswordBox.Password;
 

@@ -565,6 +565,7 @@ public partial class MainWindowNauczyciel
         }
 
         uczen.QualityPreferencePending = true;
+        var generation = ++uczen.QualityPreferenceGeneration;
         AktualizujPrzyciskiTrybuJakosci(uczen);
         try
         {
@@ -584,11 +585,11 @@ public partial class MainWindowNauczyciel
         }
 
         // This runs only after a successful send. If no reply comes within 5 s, pending is
-        // released and a warning is logged.
-        _ = ZwolnijOczekiwanieTrybuJakosciAsync(uczen);
+        // released and a warning is logged, unless a later request has been sent since.
+        _ = ZwolnijOczekiwanieTrybuJakosciAsync(uczen, generation);
     }
 
-    private async Task ZwolnijOczekiwanieTrybuJakosciAsync(UczenNaLiscie uczen)
+    private async Task ZwolnijOczekiwanieTrybuJakosciAsync(UczenNaLiscie uczen, int generation)
     {
         await Task.Delay(5000);
         if (_windowClosing)
@@ -598,7 +599,7 @@ public partial class MainWindowNauczyciel
 
         await Dispatcher.InvokeAsync(() =>
         {
-            if (!uczen.QualityPreferencePending)
+            if (!uczen.QualityPreferencePending || uczen.QualityPreferenceGeneration != generation)
             {
                 return;
             }

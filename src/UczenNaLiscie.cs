@@ -59,6 +59,7 @@ internal sealed class UczenNaLiscie : INotifyPropertyChanged
 
     public string QualityPreference { get; set; } = "auto";
     public bool QualityPreferencePending { get; set; }
+    public int QualityPreferenceGeneration { get; set; }
     public bool MakeCodePulseEnabled { get; set; }
     public int MakeCodePulseOffMs { get; set; }
     public bool MakeCodePulsePending { get; set; }
