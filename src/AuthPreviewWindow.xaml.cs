@@ -81,10 +81,9 @@ public partial class AuthPreviewWindow : Window
 
     private static bool ValidLogin(string login)
     {
-        int length = login.Length;
         // Expects already lowercased text: 3–32 characters of a–z, 0–9, '-', '.' or '_'. Callers
         // lowercase first, so typed capitals still pass.
-        return length is >= 3 and <= 32
+        return login.Length is >= 3 and <= 32
             && login.All(ch => (ch is >= 'a' and <= 'z') || (ch is >= '0' and <= '9') || ch is '-' or '.' or '_');
     }
 
@@ -96,13 +95,11 @@ public partial class AuthPreviewWindow : Window
         string[] parts = code.Split('-');
         if (parts.Length is not 2 and not 3)
             return false;
-        int length = parts[0].Length;
-        if (length is < 2 or > 6 || !parts[0].All(ch => ch is >= 'A' and <= 'Z'))
+        if (parts[0].Length is < 2 or > 6 || !parts[0].All(ch => ch is >= 'A' and <= 'Z'))
             return false;
         if (parts.Length == 3)
         {
-            length = parts[1].Length;
-            if (length is < 2 or > 6 || !parts[1].All(ch => (ch is >= 'A' and <= 'Z') || (ch is >= '0' and <= '9')))
+            if (parts[1].Length is < 2 or > 6 || !parts[1].All(ch => (ch is >= 'A' and <= 'Z') || (ch is >= '0' and <= '9')))
                 return false;
         }
         return parts[^1].Length == 32 && parts[^1].All(Uri.IsHexDigit);
@@ -110,9 +107,8 @@ public partial class AuthPreviewWindow : Window
 
     private static bool ValidName(string name)
     {
-        int length = name.Length;
         // char.IsLetter also accepts non-ASCII letters, so names with Polish diacritics pass.
-        return length is >= 2 and <= 64
+        return name.Length is >= 2 and <= 64
             && name.All(ch => char.IsLetter(ch) || ch is ' ' or '-' or '\'');
     }
 

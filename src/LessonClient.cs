@@ -177,14 +177,14 @@ internal static class LessonClient
         using var time = Deadline(ct, true);
         var token = time.Token;
         using var c = await Open(access, "download", new { fileId = expected.Id }, token).ConfigureAwait(false);
-        var h = await Response(c, token).ConfigureAwait(false);
-        long size = h.GetProperty("size").GetInt64();
-        string sha = h.GetProperty("sha256").GetString() ?? "";
+        var header = await Response(c, token).ConfigureAwait(false);
+        long size = header.GetProperty("size").GetInt64();
+        string sha = header.GetProperty("sha256").GetString() ?? "";
         // The header must match the listed entry exactly. A changed size, hash or id means the
         // list is stale.
         if (size <= 0 || size > MaxFile || size != expected.Size ||
             !string.Equals(sha, expected.Sha256, StringComparison.OrdinalIgnoreCase) ||
-            h.GetProperty("id").GetString() != expected.Id)
+            header.GetProperty("id").GetString() != expected.Id)
             throw new IOException("Metadane pliku zmieniły się. Odśwież listę.");
         var folder = Path.GetDirectoryName(Path.GetFullPath(destination))!;
         // The temp file sits in the destination folder, so File.Move is a rename on the same

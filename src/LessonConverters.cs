@@ -29,7 +29,7 @@ public sealed class LessonFileDetailsConverter : IValueConverter
     /// as 2.50.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
-        value is LessonFile F ? $"{F.Size / 1_000_000.0:F2} MB  ·  {(F.Downloaded ? "Pobrano" : "Do pobrania")}" : "";
+        value is LessonFile file ? $"{file.Size / 1_000_000.0:F2} MB  ·  {(file.Downloaded ? "Pobrano" : "Do pobrania")}" : "";
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         Binding.DoNothing;

@@ -80,14 +80,10 @@ sealed class LessonPanel : UserControl {
     };
     private static SolidColorBrush ColorBrush(string value) => (SolidColorBrush)new BrushConverter().ConvertFromString(value)!;
 
-    private static Button MakeButton(string label) {
-        var b = new Button { Content = label, Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 3, 5, 3), MinHeight = 34, Cursor = System.Windows.Input.Cursors.Hand };
-        return b;
-    }
-    private static TextBlock Label(string label) {
-        var t = new TextBlock { Text = label, Foreground = ColorBrush("#C9D8EA"), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 5), TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-        return t;
-    }
+    private static Button MakeButton(string label) =>
+        new() { Content = label, Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 3, 5, 3), MinHeight = 34, Cursor = System.Windows.Input.Cursors.Hand };
+    private static TextBlock Label(string label) =>
+        new() { Text = label, Foreground = ColorBrush("#C9D8EA"), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 5), TextWrapping = TextWrapping.Wrap, FontSize = 12 };
 
     /// <summary>
     /// The label ignores hits, so clicks reach the list it overlays.
@@ -293,9 +289,9 @@ sealed class LessonPanel : UserControl {
             // Click is caught here at the list.
             Files.AddHandler(Button.ClickEvent, new RoutedEventHandler(async (_, e) => {
                 var button = e.OriginalSource as Button ?? e.Source as Button;
-                if (button?.Tag is not LessonFile f) return;
+                if (button?.Tag is not LessonFile file) return;
                 e.Handled = true;
-                await SaveFile(f);
+                await SaveFile(file);
             }));
         }
         Cancel.Click += (_, _) => Operation?.Cancel();
@@ -580,7 +576,7 @@ sealed class LessonPanel : UserControl {
     private async Task SendFile() {
         if (!Teacher || Busy || Stopping) return;
         var dialog = new Microsoft.Win32.OpenFileDialog {
-            Filter = "Materiały lekcji|*.pdf;*.png;*.jpg;*.jpeg;*.gif;*.webp;*.txt;*.csv;*.docx;*.xlsx;*.pptx;*.sb3;*.hex;*.zip",
+            Filter = LessonClient.FileFilter,
             Multiselect = false, CheckFileExists = true
         };
         // Stopping is rechecked because shutdown can happen while the modal dialog is open.
@@ -640,10 +636,10 @@ sealed class LessonPanel : UserControl {
             var info = new FileInfo(path);
             // The extension list comes from the same filter string as the open dialog. "*.pdf"
             // becomes ".pdf", so dropped files face the same types as chosen ones.
-            string[] allowed = "Materiały lekcji|*.pdf;*.png;*.jpg;*.jpeg;*.gif;*.webp;*.txt;*.csv;*.docx;*.xlsx;*.pptx;*.sb3;*.hex;*.zip"
+            string[] allowed = LessonClient.FileFilter
                 .Split('|')[1].Split(';').Select(x => x.TrimStart('*')).ToArray();
             // The size range is 1 to 10,000,000 bytes inclusive. Empty files are rejected.
-            if (!info.Exists || info.Length <= 0 || info.Length > 10_000_000) { Status.Text = "Wybierz plik o rozmiarze od 1 bajta do 10 MB."; return; }
+            if (!info.Exists || info.Length <= 0 || info.Length > LessonClient.MaxFile) { Status.Text = "Wybierz plik o rozmiarze od 1 bajta do 10 MB."; return; }
             if (!allowed.Contains(info.Extension, StringComparer.OrdinalIgnoreCase)) { Status.Text = "Niedozwolony typ pliku."; return; }
         } catch (Exception e) { Status.Text = Error(e); return; }
         var recipients = Recipients(); if (recipients.Length == 0) return;
@@ -672,14 +668,14 @@ sealed class LessonPanel : UserControl {
         } catch (Exception e) { Status.Text = Error(e) + " Sprawdź listę plików przed ponowieniem."; }
         finally { operation.Dispose(); Operation = null; Busy = false; FileTransfer = false; Controls(); if (!Stopping) await RefreshAfterOperationAsync(); }
     }
-    private async Task SaveFile(LessonFile f) {
+    private async Task SaveFile(LessonFile file) {
         // Only an artifact that is currently present in the displayed session
         // may be saved. A generation id is retained to detect session changes.
         if (Teacher || Stopping || Busy || Files.ItemsSource is not LessonFile[] files ||
-            !files.Contains(f) || CurrentTarget()?.Client.GetLessonAccess() is not LessonAccess access ||
+            !files.Contains(file) || CurrentTarget()?.Client.GetLessonAccess() is not LessonAccess access ||
             access.SessionId != DisplaySession) return;
         // AddExtension is off so the saved name stays exactly as typed.
-        var dialog = new Microsoft.Win32.SaveFileDialog { FileName = f.Name, AddExtension = false, OverwritePrompt = true, CheckPathExists = true };
+        var dialog = new Microsoft.Win32.SaveFileDialog { FileName = file.Name, AddExtension = false, OverwritePrompt = true, CheckPathExists = true };
         if (dialog.ShowDialog(Window.GetWindow(this) ?? DialogOwner) != true) return;
         // The save dialog is modal. The session and token are checked again so a download never
         // runs against a link that changed meanwhile.
@@ -691,11 +687,11 @@ sealed class LessonPanel : UserControl {
         // Progress and status from a download that outlives its view are suppressed through this
         // generation.
         long generation = ViewGeneration;
-        Busy = true; FileTransfer = true; Progress.Value = 0; Status.Text = "Pobieranie: " + f.Name;
+        Busy = true; FileTransfer = true; Progress.Value = 0; Status.Text = "Pobieranie: " + file.Name;
         var operation = CancellationTokenSource.CreateLinkedTokenSource(Lifetime.Token);
         Operation = operation; Controls();
         try {
-            bool verified = await LessonClient.DownloadAsync(access, f, dialog.FileName,
+            bool verified = await LessonClient.DownloadAsync(access, file, dialog.FileName,
                 new Progress<int>(p => { if (!Stopping && Busy && generation == ViewGeneration) Progress.Value = p; }), operation.Token);
             if (generation == ViewGeneration)
                 Status.Text = verified ? "Plik zapisany. SHA-256 zgodny." : "Plik zapisany. Brak potwierdzenia na serwerze.";

@@ -50,7 +50,7 @@ public partial class MainWindowNauczyciel
         var czyWybranoMonitor = uczen.WybranyMonitor is not null && uczen.Monitory.Count > 0;
         // Starting a share needs a chosen monitor, an open control channel and no share in any
         // phase (requested, stopping or active).
-        var czyKanalSterowaniaGotowy = uczen.IsReady
+        var czyMoznaUdostepnic = uczen.IsReady
             && !_przelaczanieUcznia
             && czyWybranoMonitor
             && !uczen.ScreenShareRequested
@@ -63,7 +63,7 @@ public partial class MainWindowNauczyciel
             && !uczen.ScreenShareRequested
             && !uczen.ScreenShareStopping
             && !uczen.ScreenSharing;
-        UdostepnijEkranButton.IsEnabled = czyKanalSterowaniaGotowy;
+        UdostepnijEkranButton.IsEnabled = czyMoznaUdostepnic;
         // Stop is offered while a share is requested or active, but not once stopping has begun.
         ZatrzymajObrazButton.IsEnabled = uczen.IsReady && !_przelaczanieUcznia
             && !uczen.ScreenShareStopping
@@ -71,7 +71,7 @@ public partial class MainWindowNauczyciel
 
         // The viewing tools need an active share, no reconnect, and both the control and realtime
         // channels open.
-        var czyRezydualnoscNarzedziGotowa = uczen.IsReady && !_przelaczanieUcznia
+        var czyNarzedziaGotowe = uczen.IsReady && !_przelaczanieUcznia
             && uczen.ScreenSharing
             && !uczen.IsReconnecting
             && uczen.WebRtcPeer?.IsControlChannelOpen == true
@@ -79,25 +79,25 @@ public partial class MainWindowNauczyciel
 
         // Control cannot be requested twice, and the keyboard button works only while control is
         // active.
-        PrzyciskSterowanie.IsEnabled = czyRezydualnoscNarzedziGotowa && !_sterowanieRequestPending;
-        PrzyciskKlawiaturaSterowanie.IsEnabled = czyRezydualnoscNarzedziGotowa && _sterowanieActive;
-        PrzyciskLaser.IsEnabled = czyRezydualnoscNarzedziGotowa;
-        PrzyciskMazak.IsEnabled = czyRezydualnoscNarzedziGotowa;
-        PrzyciskWyczysc.IsEnabled = czyRezydualnoscNarzedziGotowa;
-        WyborKoloruMazaka.IsEnabled = czyRezydualnoscNarzedziGotowa;
+        PrzyciskSterowanie.IsEnabled = czyNarzedziaGotowe && !_sterowanieRequestPending;
+        PrzyciskKlawiaturaSterowanie.IsEnabled = czyNarzedziaGotowe && _sterowanieActive;
+        PrzyciskLaser.IsEnabled = czyNarzedziaGotowe;
+        PrzyciskMazak.IsEnabled = czyNarzedziaGotowe;
+        PrzyciskWyczysc.IsEnabled = czyNarzedziaGotowe;
+        WyborKoloruMazaka.IsEnabled = czyNarzedziaGotowe;
         AktualizujPrzyciskiTrybuJakosci(uczen);
 
         // When the tools become unavailable, any active or pending control is dropped locally
         // first and then reported as off, without awaiting. The same applies to the pen and laser
         // below.
-        if (!czyRezydualnoscNarzedziGotowa && (_sterowanieActive || _sterowanieRequestPending))
+        if (!czyNarzedziaGotowe && (_sterowanieActive || _sterowanieRequestPending))
         {
             ResetujSterowanieLokalnie();
             _ = WyslijStanSterowaniaQuietlyAsync(uczen, false);
         }
-        if (!czyRezydualnoscNarzedziGotowa && _mazakActive) { ResetujMazakLokalnie(); _ = WyslijStanMazakaQuietlyAsync(uczen, false); }
+        if (!czyNarzedziaGotowe && _mazakActive) { ResetujMazakLokalnie(); _ = WyslijStanMazakaQuietlyAsync(uczen, false); }
 
-        if (!czyRezydualnoscNarzedziGotowa && _laserActive)
+        if (!czyNarzedziaGotowe && _laserActive)
         {
             ResetujLaserLokalnie();
             _ = WyslijStanLaseraQuietlyAsync(uczen, false);
@@ -341,7 +341,7 @@ public partial class MainWindowNauczyciel
                            && uczen.WebRtcConnected
                            && !uczen.IsReconnecting
                            && uczen.WebRtcPeer?.IsControlChannelOpen == true;
-            var canSelectQuality = availableNow
+        var canSelectQuality = availableNow
                                && !uczen!.QualityPreferencePending;
 
         foreach (var button in new[] { PrzyciskJakoscAuto, PrzyciskJakoscCzytelnosc, PrzyciskJakoscPlynnosc })
@@ -454,7 +454,7 @@ public partial class MainWindowNauczyciel
             // The generation is bumped only after a successful send. The timeout is started with
             // that number, so a later command makes any earlier timeout do nothing.
             var makeCodeCommand = ++uczen.MakeCodeCommandGeneration;
-            _ = MakeCodeV2PendingTimeoutAsync(uczen, makeCodeCommand);
+            _ = MakeCodePendingTimeoutAsync(uczen, makeCodeCommand);
         }
         catch (Exception ex)
         {
@@ -506,7 +506,7 @@ public partial class MainWindowNauczyciel
             });
             var restoreGeneration = ++uczen.MakeCodeCommandGeneration;
             PomocZdalna.Diagnostics.AppLogger.Info("makecode-restore", "Przywracanie zapamietanej preferencji po START obrazu.", new { OffMs = offMs });
-            _ = MakeCodeV2PendingTimeoutAsync(uczen, restoreGeneration);
+            _ = MakeCodePendingTimeoutAsync(uczen, restoreGeneration);
         }
         catch (Exception ex)
         {
@@ -520,7 +520,7 @@ public partial class MainWindowNauczyciel
         }
     }
 
-    private async Task MakeCodeV2PendingTimeoutAsync(UczenNaLiscie uczen, int commandGeneration)
+    private async Task MakeCodePendingTimeoutAsync(UczenNaLiscie uczen, int commandGeneration)
     {
         await Task.Delay(7000);
         // When the window is closing, this returns without posting work to the Dispatcher.

@@ -44,8 +44,7 @@ internal sealed class GpuTelemetryCollector : IAsyncDisposable
             if (rc != 0) throw new InvalidOperationException("PDH open: " + rc.ToString("X8"));
             const string path =
                 @"\GPU Engine(*)\Utilization Percentage";
-            nint counter;
-            rc = PdhAddEnglishCounter(query, path, 0, out counter);
+            rc = PdhAddEnglishCounter(query, path, 0, out var counter);
             if (rc != 0) throw new InvalidOperationException("PDH counter: " + rc.ToString("X8"));
             // Utilization Percentage is a rate counter, so PDH needs this baseline collection
             // before the first tick can format a value.
@@ -92,7 +91,7 @@ internal sealed class GpuTelemetryCollector : IAsyncDisposable
             var currentPrefix = "pid_" + Environment.ProcessId + "_";
             var itemSize = Marshal.SizeOf<FormattedItem>();
             // Every item must fit in the returned buffer before any is read.
-            if ((ulong)itemCount * (ulong)itemSize > bufferBytes) return;
+            if (itemCount * (ulong)itemSize > bufferBytes) return;
             var perProcess = new Dictionary<int, GpuProcessUsage>();
             for (uint i = 0; i < itemCount; i++)
             {
